@@ -1,0 +1,18 @@
+CREATE TABLE Setores (
+    ID INT PRIMARY KEY,
+    Descricao NVARCHAR(100) NOT NULL
+);
+
+CREATE TABLE Usuarios (
+    ID INT PRIMARY KEY,
+    Nome NVARCHAR(100) NOT NULL,
+    Email NVARCHAR(200) NOT NULL,
+    Senha NVARCHAR(200) NOT NULL,
+    ID_Setor INT
+);
+
+CREATE TABLE Chamados (
+    ID INT PRIMARY KEY,
+    Status NVARCHAR(50) NOT NULL,
+    ID_Atendente INT
+);
