@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Data.SqlClient;
 using System.Drawing;
 using System.Windows.Forms;
@@ -27,7 +28,7 @@ namespace DorveTec
 
         private Button btnExportar;
 
-        private string connectionString = "Server=sql.example;Database=<database>;User Id=<user>;Password=<password>;TrustServerCertificate=True;";
+        private string connectionString = ConfigurationManager.ConnectionStrings["DorveTec"].ConnectionString;
 
         public DashboardForm(string nome, string email, string setor)
         {
