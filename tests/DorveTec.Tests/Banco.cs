@@ -22,6 +22,7 @@ namespace DorveTec.Tests
     public class Banco : IDisposable
     {
         private readonly Process server;
+        private readonly string file = Path.Combine(Path.GetTempPath(), "dorvetec-" + Guid.NewGuid() + ".sqlite");
 
         public Banco()
         {
@@ -30,7 +31,6 @@ namespace DorveTec.Tests
             var root = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "DorveTec.slnx"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
 
-            var file = Path.Combine(Path.GetTempPath(), "dorvetec-" + Guid.NewGuid() + ".sqlite");
             var dll = Path.Combine(root, "stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll");
             server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" \"{file}\" {port}") { UseShellExecute = false });
             for (int i = 0; ; i++)
@@ -65,6 +65,8 @@ namespace DorveTec.Tests
         public void Dispose()
         {
             server.Kill();
+            server.WaitForExit();
+            File.Delete(file);
         }
 
         public static T Field<T>(object owner, string name)
