@@ -47,9 +47,8 @@ namespace DorveTec.Tests
                     Exec(conn, "INSERT INTO Setores (ID, Descricao) VALUES (@p0, @p1)", setor.Split(','));
                 foreach (var usuario in new[] { "1,Ana,ana@dorvetec.com,senha1,1", "2,Bruno,bruno@dorvetec.com,senha2,2", "3,Carla,carla@dorvetec.com,senha3,1" })
                     Exec(conn, "INSERT INTO Usuarios (ID, Nome, Email, Senha, ID_Setor) VALUES (@p0, @p1, @p2, @p3, @p4)", usuario.Split(','));
-                var chamados = new[] { "Aberto,1", "Aberto,2", "Em Andamento,1", "Concluído,2", "Concluído,2", "Concluído,3", "Cancelado,99", "Pendente Correção,3" };
-                for (int i = 0; i < chamados.Length; i++)
-                    Exec(conn, "INSERT INTO Chamados (ID, Status, ID_Atendente) VALUES (@p0, @p1, @p2)", new[] { (i + 1).ToString() }.Concat(chamados[i].Split(',')).ToArray());
+                foreach (var chamado in new[] { "1,Aberto,1", "2,Aberto,2", "3,Em Andamento,1", "4,Concluído,2", "5,Concluído,2", "6,Concluído,3", "7,Cancelado,99", "8,Pendente Correção,3" })
+                    Exec(conn, "INSERT INTO Chamados (ID, Status, ID_Atendente) VALUES (@p0, @p1, @p2)", chamado.Split(','));
             }
         }
 
