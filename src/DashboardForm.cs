@@ -491,18 +491,15 @@ namespace DorveTec
             };
 
             var series = new SeriesCollection();
-            // Each key becomes its own single-value series, which gives one coloured, labelled
-            // column per category with a legend title. The axis labels on the next lines follow
-            // the same key order.
-            foreach (var key in dados.Keys)
+            // One series holds every key's value, in key order, so each category gets its own
+            // labelled column at its own x index. The axis labels on the next lines follow the
+            // same key order.
+            series.Add(new ColumnSeries
             {
-                series.Add(new ColumnSeries
-                {
-                    Title = key,
-                    Values = new ChartValues<int> { dados[key] },
-                    DataLabels = true
-                });
-            }
+                Title = titulo,
+                Values = new ChartValues<int>(dados.Values),
+                DataLabels = true
+            });
 
             chart.Series = series;
             // Labels come from the same dictionary enumeration as the series. This keeps them

@@ -1,8 +1,9 @@
 // Stand-in for LiveCharts, not the real library: LiveCharts is not served here and is built on WPF,
 // which doesn't run under Mono. This plain Windows Forms version holds only the members that
-// DashboardForm calls. It draws one filled column per series, scaled to the largest value, with the
-// series' title under it and, where DataLabels is set, its value above it. It has no animation,
-// legend, tooltips or zoom.
+// DashboardForm calls. It draws each value of each series as a filled column at the value's x index,
+// the series side by side, scaled to the largest value, with the first X axis's label for that index
+// under it and, where DataLabels is set, the value above it. It has no animation, legend, tooltips
+// or zoom.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -14,7 +15,10 @@ namespace LiveCharts
 {
     public class SeriesCollection : List<Wpf.ColumnSeries> { }
 
-    public class ChartValues<T> : List<T> { }
+    public class ChartValues<T> : List<T>
+    {
+        public ChartValues(IEnumerable<T> values) : base(values) { }
+    }
 }
 
 namespace LiveCharts.Wpf
@@ -65,19 +69,26 @@ namespace LiveCharts.WinForms
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);
-            var totals = series.Select(s => s.Values.Cast<object>().Sum(v => Convert.ToDouble(v))).ToList();
-            double max = Math.Max(1, totals.DefaultIfEmpty(0).Max());
-            int slot = Width / Math.Max(1, series.Count), top = 20, bottom = Height - 20;
+            var values = series.Select(s => s.Values.Cast<object>().Select(Convert.ToDouble).ToList()).ToList();
+            double max = Math.Max(1, values.SelectMany(v => v).DefaultIfEmpty(0).Max());
+            int points = values.Select(v => v.Count).DefaultIfEmpty(0).Max();
+            int slot = Width / Math.Max(1, points), column = slot / 2 / Math.Max(1, series.Count), top = 20, bottom = Height - 20;
+            var labels = AxisX.FirstOrDefault()?.Labels;
             var centre = new StringFormat { Alignment = StringAlignment.Center };
 
-            for (int i = 0; i < series.Count; i++)
+            for (int x = 0; x < points; x++)
             {
-                int height = (int)((bottom - top) * totals[i] / max);
-                using (var brush = new SolidBrush(Colors[i % Colors.Length]))
-                    e.Graphics.FillRectangle(brush, i * slot + slot / 4, bottom - height, slot / 2, height);
-                e.Graphics.DrawString(series[i].Title, Font, Brushes.Black, new RectangleF(i * slot, bottom + 2, slot, 18), centre);
-                if (series[i].DataLabels)
-                    e.Graphics.DrawString(totals[i].ToString(), Font, Brushes.Black, new RectangleF(i * slot, bottom - height - 18, slot, 18), centre);
+                if (labels != null && x < labels.Count)
+                    e.Graphics.DrawString(labels[x], Font, Brushes.Black, new RectangleF(x * slot, bottom + 2, slot, 18), centre);
+                for (int i = 0; i < series.Count; i++)
+                {
+                    if (x >= values[i].Count) continue;
+                    int left = x * slot + slot / 4 + i * column, height = (int)((bottom - top) * values[i][x] / max);
+                    using (var brush = new SolidBrush(Colors[i % Colors.Length]))
+                        e.Graphics.FillRectangle(brush, left, bottom - height, column, height);
+                    if (series[i].DataLabels)
+                        e.Graphics.DrawString(values[i][x].ToString(), Font, Brushes.Black, new RectangleF(left - slot / 4, bottom - height - 18, column + slot / 2, 18), centre);
+                }
             }
         }
     }

@@ -35,7 +35,9 @@ namespace DorveTec.Tests
 
         private Dictionary<string, int> Chart(string name)
         {
-            return Field<CartesianChart>(dashboard, name).Series.ToDictionary(s => s.Title, s => s.Values.Cast<int>().Single());
+            var chart = Field<CartesianChart>(dashboard, name);
+            return chart.AxisX.Single().Labels.Zip(chart.Series.Single().Values.Cast<int>(), (label, value) => new { label, value })
+                .ToDictionary(column => column.label, column => column.value);
         }
 
         private void Untick(string status)
