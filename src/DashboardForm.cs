@@ -100,8 +100,9 @@ namespace DorveTec
 
         private void BtnPerfil_Click(object sender, EventArgs e)
         {
-            // Switching to the profile clears the content panel, so the dashboard controls have to
-            // be rebuilt by LoadDashboard when the user returns to it.
+            // Switching to the profile disposes and clears the content panel's controls, so the
+            // dashboard controls have to be rebuilt by LoadDashboard when the user returns to it.
+            foreach (Control control in panelContent.Controls.Cast<Control>().ToList()) control.Dispose();
             panelContent.Controls.Clear();
 
             Label lblTitle = new Label()
@@ -296,6 +297,7 @@ namespace DorveTec
         // 🔹 Carregar Dashboard
         private void LoadDashboard()
         {
+            foreach (Control control in panelContent.Controls.Cast<Control>().ToList()) control.Dispose();
             panelContent.Controls.Clear();
 
             Label lblTitle = new Label()
@@ -391,7 +393,8 @@ namespace DorveTec
         private void UpdateCharts(List<string> statusFilter)
         {
             // Cards are rebuilt from scratch on every filter change. The removed card panels are
-            // cleared from the grid but are not disposed here.
+            // disposed as they leave the grid.
+            foreach (Control card in panelCards.Controls.Cast<Control>().ToList()) card.Dispose();
             panelCards.Controls.Clear();
             var dadosStatus = GetChamadosPorStatus(statusFilter);
 
@@ -414,20 +417,19 @@ namespace DorveTec
             // Posição dos gráficos
             int top = panelCards.Top + panelCards.Height + 20;
 
-            // Only the chart is removed before rebuilding. The title label that CreateChartControl
-            // adds stays in panelContent, so every filter change adds another label at the same
-            // spot.
-            if (chartStatus != null) panelContent.Controls.Remove(chartStatus);
+            // The old chart is disposed before rebuilding, which also disposes the title label that
+            // CreateChartControl added for it.
+            if (chartStatus != null) chartStatus.Dispose();
             chartStatus = CreateChartControl(dadosStatus, "Chamados por Status", top);
             panelContent.Controls.Add(chartStatus);
 
             var dadosSetor = GetChamadosPorSetor(statusFilter);
-            if (chartSetor != null) panelContent.Controls.Remove(chartSetor);
+            if (chartSetor != null) chartSetor.Dispose();
             chartSetor = CreateChartControl(dadosSetor, "Chamados por Setor", top + 340);
             panelContent.Controls.Add(chartSetor);
 
             var dadosUsuario = GetChamadosPorUsuario(statusFilter);
-            if (chartUsuario != null) panelContent.Controls.Remove(chartUsuario);
+            if (chartUsuario != null) chartUsuario.Dispose();
             chartUsuario = CreateChartControl(dadosUsuario, "Chamados por Usuário", top + 680);
             panelContent.Controls.Add(chartUsuario);
         }
@@ -489,6 +491,7 @@ namespace DorveTec
                 Location = new Point(20, top),
                 Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right
             };
+            chart.Disposed += (s, e) => lblTitulo.Dispose();
 
             var series = new SeriesCollection();
             // One series holds every key's value, in key order, so each category gets its own
