@@ -135,13 +135,14 @@ namespace DorveTec
             };
             btnSair.FlatAppearance.BorderSize = 0;
 
-            // Logging out hides this form instead of closing it, so the form and its controls stay
-            // alive while the new login window is shown.
+            // Logging out hides this form, shows a new login window and then closes this form, so
+            // the form and its controls are released.
             btnSair.Click += (s, ev) =>
             {
                 this.Hide();
                 LoginForm login = new LoginForm();
                 login.Show();
+                this.Close();
             };
 
             panelContent.Controls.Add(btnSair);

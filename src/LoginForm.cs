@@ -2,6 +2,7 @@ using System;
 using System.Configuration;
 using System.Data.SqlClient;
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace DorveTec
@@ -57,8 +58,13 @@ namespace DorveTec
             this.Controls.Add(btnEntrar);
             this.AcceptButton = btnEntrar;
 
-            // Fechar uma janela de login encerra o programa, mesmo com outras escondidas
-            this.FormClosed += (s, e) => Application.Exit();
+            this.FormClosed += EncerrarSemJanelaVisivel;
+        }
+
+        // O programa termina quando se fecha uma janela e nenhuma outra fica à vista
+        private static void EncerrarSemJanelaVisivel(object sender, FormClosedEventArgs e)
+        {
+            if (!Application.OpenForms.Cast<Form>().Any(f => f != sender && f.Visible)) Application.Exit();
         }
 
         private void BtnEntrar_Click(object sender, EventArgs e)
@@ -101,8 +107,9 @@ namespace DorveTec
 
             this.Hide();
             DashboardForm dashboard = new DashboardForm(nome, email, setor);
-            dashboard.FormClosed += (s, ev) => Application.Exit();
+            dashboard.FormClosed += EncerrarSemJanelaVisivel;
             dashboard.Show();
+            this.Close();
         }
     }
 }

@@ -8,7 +8,8 @@ namespace DorveTec
         [STAThread]
         static void Main()
         {
-            Application.Run(new LoginForm());
+            new LoginForm().Show();
+            Application.Run();
         }
     }
 }

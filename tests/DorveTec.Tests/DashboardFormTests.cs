@@ -150,12 +150,12 @@ namespace DorveTec.Tests
         }
 
         [Fact]
-        public void SairHidesTheDashboardAndShowsALoginWindow()
+        public void SairClosesTheDashboardAndShowsALoginWindow()
         {
             MenuButton("Perfil").PerformClick();
             Field<Panel>(dashboard, "panelContent").Controls.OfType<Button>().Single(b => b.Text == "Sair").PerformClick();
 
-            Assert.False(dashboard.Visible);
+            Assert.True(dashboard.IsDisposed);
             Assert.True(Application.OpenForms.OfType<LoginForm>().Single().Visible);
         }
 

@@ -26,7 +26,7 @@ namespace DorveTec.Tests
         }
 
         [Fact]
-        public void RightPairHidesTheLoginAndOpensTheDashboardForThatUser()
+        public void RightPairClosesTheLoginAndOpensTheDashboardForThatUser()
         {
             using (var login = new LoginForm())
             {
@@ -36,7 +36,7 @@ namespace DorveTec.Tests
                 var messages = WithDialogs(() => Field<Button>(login, "btnEntrar").PerformClick());
 
                 Assert.Empty(messages);
-                Assert.False(login.Visible);
+                Assert.True(login.IsDisposed);
                 using (var dashboard = Application.OpenForms.OfType<DashboardForm>().Single())
                 {
                     Assert.True(dashboard.Visible);
