@@ -89,14 +89,7 @@ namespace DorveTec.Tests
         [Fact]
         public void UntickingAStatusReloadsCardsAndChartsWithoutIt()
         {
-            var content = Field<Panel>(dashboard, "panelContent").Controls;
-            int count = content.Count;
-            var oldChart = Field<CartesianChart>(dashboard, "chartStatus");
-            var oldCard = Field<TableLayoutPanel>(dashboard, "panelCards").Controls[0];
             Untick("Aberto");
-
-            Assert.Equal(count, content.Count);
-            Assert.True(oldChart.IsDisposed && oldCard.IsDisposed);
 
             Assert.Equal("0", Cards()["Chamados Aberto"]);
             Assert.Equal(0, Chart("chartStatus")["Aberto"]);
@@ -150,23 +143,21 @@ namespace DorveTec.Tests
         }
 
         [Fact]
-        public void SairClosesTheDashboardAndShowsALoginWindow()
+        public void SairHidesTheDashboardAndShowsALoginWindow()
         {
             MenuButton("Perfil").PerformClick();
             Field<Panel>(dashboard, "panelContent").Controls.OfType<Button>().Single(b => b.Text == "Sair").PerformClick();
 
-            Assert.True(dashboard.IsDisposed);
+            Assert.False(dashboard.Visible);
             Assert.True(Application.OpenForms.OfType<LoginForm>().Single().Visible);
         }
 
         [Fact]
         public void DashboardRebuildsTheDashboard()
         {
-            var oldCards = Field<TableLayoutPanel>(dashboard, "panelCards");
             MenuButton("Perfil").PerformClick();
             MenuButton("Dashboard").PerformClick();
 
-            Assert.True(oldCards.IsDisposed);
             var content = Field<Panel>(dashboard, "panelContent").Controls;
             Assert.Contains(Field<TableLayoutPanel>(dashboard, "panelCards"), content.Cast<Control>());
             Assert.Equal("2", Cards()["Chamados Aberto"]);

@@ -26,7 +26,7 @@ namespace DorveTec.Tests
         }
 
         [Fact]
-        public void RightPairClosesTheLoginAndOpensTheDashboardForThatUser()
+        public void RightPairHidesTheLoginAndOpensTheDashboardForThatUser()
         {
             using (var login = new LoginForm())
             {
@@ -36,7 +36,7 @@ namespace DorveTec.Tests
                 var messages = WithDialogs(() => Field<Button>(login, "btnEntrar").PerformClick());
 
                 Assert.Empty(messages);
-                Assert.True(login.IsDisposed);
+                Assert.False(login.Visible);
                 using (var dashboard = Application.OpenForms.OfType<DashboardForm>().Single())
                 {
                     Assert.True(dashboard.Visible);
